@@ -15,7 +15,10 @@ namespace CustomActions.Example
 			if (!failed)
 			{
 				foreach (string arg in args)
-					session[arg.Substring(0, arg.IndexOf('='))] = arg.Substring(arg.IndexOf('=') + 1);
+				{
+					int equals = arg.IndexOf('=');
+					session[arg.Substring(0, equals)] = arg.Substring(equals + 1);
+				}
 				failed = CustomActions.CheckIfPak0Exists(session) == ActionResult.Failure
 					|| CustomActions.CopyBaseFiles(session) == ActionResult.Failure;
 			}

@@ -37,7 +37,8 @@ static WCHAR *wide_copy(const WCHAR *s)
 static struct property *find_property(const WCHAR *name)
 {
 	struct property *p = properties;
-	while (p && (wide_length(p->name) != wide_length(name) || memcmp(p->name, name, wide_length(name) * sizeof(WCHAR))))
+	size_t length = wide_length(name);
+	while (p && (wide_length(p->name) != length || memcmp(p->name, name, length * sizeof(WCHAR))))
 		p = p->next;
 	return p;
 }
