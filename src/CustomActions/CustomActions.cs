@@ -165,6 +165,7 @@ namespace CustomActions
 					try
 					{
 						System.IO.File.Copy(sourceFile, destinationFile, true);
+						session.Log(string.Format("Created file '{0}'", destinationFile));
 					}
 					catch (Exception e)
 					{
@@ -178,9 +179,12 @@ namespace CustomActions
 								return ActionResult.Failure;
 							}
 						}
+						else
+						{
+							session.Log(string.Format("Copying '{0}' failed: {1}", sourceFile, e.Message));
+							return ActionResult.Failure;
+						}
 					}
-
-					session.Log(string.Format("Created file '{0}'", destinationFile));
 				}
 			}
 			else

@@ -98,6 +98,10 @@ namespace CustomActions.Tests
 			string[] copied = Directory.GetFiles(root + "/rtcwpro/Main").Select(Path.GetFileName).OrderBy(f => f).ToArray();
 			Assert.Equal(new[] { "mp_pak0.pk3", "mp_pakmaps6.pk3", "pak0.pk3" }, copied);
 			Assert.Equal("mp_pakmaps6.pk3", File.ReadAllText(root + "/rtcwpro/Main/mp_pakmaps6.pk3"));
+			// A file that can't be copied fails the action.
+			Directory.Delete(root + "/rtcwpro/Main", true);
+			Directory.CreateDirectory(root + "/rtcw/mp_pak1.pk3");
+			Assert.Equal(ActionResult.Failure, CustomActions.CopyBaseFiles(session));
 		}
 
 		[Fact]
