@@ -14,7 +14,7 @@ namespace CustomActions
 		{
 			string retVal = string.Empty;
 			string keyPath = @"Software\{0}RtcwPro.com\{1}\";
-			string keyFolderValue = string.Format(keyPath, string.Format("{0}", keyParent + (!String.IsNullOrEmpty(keyParent) ? @"\" : "")), keyFolder);
+			string keyFolderValue = string.Format(keyPath, keyParent + (!String.IsNullOrEmpty(keyParent) ? @"\" : ""), keyFolder);
 			try
 			{
 				session.Log(string.Format("***** CA ***** Looking up registry value {0}\\{1}{2}", registryType.ToString(), keyFolderValue, keyName));
