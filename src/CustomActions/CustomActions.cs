@@ -64,13 +64,13 @@ namespace CustomActions
 		[CustomAction]
 		public static ActionResult SetRootGamePath(Session session)
 		{
-			string strInstallDir = GetRegistryValue(session, Registry.LocalMachine, @"WOW6432Node", "RtcwPro", "RootGamePath");
-			if (string.IsNullOrEmpty(strInstallDir))
-				strInstallDir = GetRegistryValue(session, Registry.CurrentUser, @"", "RtcwPro", "RootGamePath");
-			if(string.IsNullOrEmpty(strInstallDir))
-				strInstallDir = @"C:\";
-			session["RTCWDIR"] = strInstallDir;
-			session.Log(string.Format("***** CA ***** RTCWDIR = {0}", strInstallDir));
+			string strRootGamePath = GetRegistryValue(session, Registry.LocalMachine, @"WOW6432Node", "RtcwPro", "RootGamePath");
+			if (string.IsNullOrEmpty(strRootGamePath))
+				strRootGamePath = GetRegistryValue(session, Registry.CurrentUser, @"", "RtcwPro", "RootGamePath");
+			if(string.IsNullOrEmpty(strRootGamePath))
+				strRootGamePath = @"C:\";
+			session["RTCWDIR"] = strRootGamePath;
+			session.Log(string.Format("***** CA ***** RTCWDIR = {0}", strRootGamePath));
 
 			return ActionResult.Success;
 		}
